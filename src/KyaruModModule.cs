@@ -60,6 +60,18 @@ public class KyaruModModule : EverestModule {
     }
 
     public override void Unload() {
+        On.Celeste.LevelLoader.ctor -= on_LevelLoader_ctor;
+        On.Celeste.PlayerSprite.ctor -= on_PlayerSprite_ctor;
+        On.Monocle.SpriteBank.CreateOn -= SpriteBankCreateOn;
+        On.Celeste.Lookout.Interact -= on_Lookout_Interact;
+        On.Monocle.SpriteBank.Create -= SpriteBankCreateHook;
+        On.Monocle.SpriteBank.CreateOn -= SpriteBankCreateOnHook;
+
+        IL.Celeste.Player.UpdateHair -= patch_SpriteMode_Checks;
+        IL.Celeste.Player.DashUpdate -= patch_SpriteMode_Checks;
+        IL.Celeste.Player.GetTrailColor -= patch_SpriteMode_Checks;
+        IL.Celeste.PlayerPlayback.SetFrame -= patch_SpriteMode_Checks;
+        UnloadHooks();
     }
 
     /// <summary>
