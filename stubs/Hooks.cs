@@ -5,19 +5,28 @@ using Microsoft.Xna.Framework;
 using Monocle;
 using MonoMod.Cil;
 
+namespace On {
+    internal static class HookChain {
+        /// <summary>
+        /// Wraps body in each hook in turn, so the hook added last runs first.
+        /// </summary>
+        public static T Wrap<T>(Delegate hooks, T body, Func<Delegate, T, T> wrap) {
+            foreach (var hook in hooks?.GetInvocationList() ?? []) {
+                body = wrap(hook, body);
+            }
+            return body;
+        }
+    }
+}
+
 namespace On.Celeste {
     public static class LevelLoader {
         public delegate void orig_ctor(global::Celeste.LevelLoader self, Session session, Vector2? startPosition);
         public delegate void hook_ctor(orig_ctor orig, global::Celeste.LevelLoader self, Session session, Vector2? startPosition);
         public static event hook_ctor ctor;
 
-        internal static orig_ctor Chain(orig_ctor body) {
-            foreach (hook_ctor hook in ctor?.GetInvocationList() ?? []) {
-                var next = body;
-                body = (self, session, startPosition) => hook(next, self, session, startPosition);
-            }
-            return body;
-        }
+        internal static orig_ctor Chain(orig_ctor body) =>
+            HookChain.Wrap(ctor, body, (hook, next) => (self, session, startPosition) => ((hook_ctor)hook)(next, self, session, startPosition));
     }
 
     public static class PlayerSprite {
@@ -25,13 +34,8 @@ namespace On.Celeste {
         public delegate void hook_ctor(orig_ctor orig, global::Celeste.PlayerSprite self, PlayerSpriteMode mode);
         public static event hook_ctor ctor;
 
-        internal static orig_ctor Chain(orig_ctor body) {
-            foreach (hook_ctor hook in ctor?.GetInvocationList() ?? []) {
-                var next = body;
-                body = (self, mode) => hook(next, self, mode);
-            }
-            return body;
-        }
+        internal static orig_ctor Chain(orig_ctor body) =>
+            HookChain.Wrap(ctor, body, (hook, next) => (self, mode) => ((hook_ctor)hook)(next, self, mode));
     }
 
     public static class Lookout {
@@ -39,13 +43,8 @@ namespace On.Celeste {
         public delegate void hook_Interact(orig_Interact orig, global::Celeste.Lookout self, global::Celeste.Player player);
         public static event hook_Interact Interact;
 
-        internal static orig_Interact Chain(orig_Interact body) {
-            foreach (hook_Interact hook in Interact?.GetInvocationList() ?? []) {
-                var next = body;
-                body = (self, player) => hook(next, self, player);
-            }
-            return body;
-        }
+        internal static orig_Interact Chain(orig_Interact body) =>
+            HookChain.Wrap(Interact, body, (hook, next) => (self, player) => ((hook_Interact)hook)(next, self, player));
     }
 }
 
@@ -58,21 +57,11 @@ namespace On.Monocle {
         public static event hook_Create Create;
         public static event hook_CreateOn CreateOn;
 
-        internal static orig_Create Chain(orig_Create body) {
-            foreach (hook_Create hook in Create?.GetInvocationList() ?? []) {
-                var next = body;
-                body = (self, id) => hook(next, self, id);
-            }
-            return body;
-        }
+        internal static orig_Create Chain(orig_Create body) =>
+            HookChain.Wrap(Create, body, (hook, next) => (self, id) => ((hook_Create)hook)(next, self, id));
 
-        internal static orig_CreateOn Chain(orig_CreateOn body) {
-            foreach (hook_CreateOn hook in CreateOn?.GetInvocationList() ?? []) {
-                var next = body;
-                body = (self, sprite, id) => hook(next, self, sprite, id);
-            }
-            return body;
-        }
+        internal static orig_CreateOn Chain(orig_CreateOn body) =>
+            HookChain.Wrap(CreateOn, body, (hook, next) => (self, sprite, id) => ((hook_CreateOn)hook)(next, self, sprite, id));
     }
 }
 
