@@ -65,8 +65,8 @@ public static class Everest {
             module.Metadata = metadata;
             module._Settings = settingsFile != null ? (EverestModuleSettings)new Deserializer().Deserialize(File.ReadAllText(settingsFile), module.SettingsType) : null;
             module._Settings ??= (EverestModuleSettings)Activator.CreateInstance(module.SettingsType);
-            foreach (var line in File.ReadAllLines(Path.Combine(folder, "Dialog", "English.txt")).Where(l => l.Contains('='))) {
-                Extensions.Dialog[line[..line.IndexOf('=')].Trim()] = line[(line.IndexOf('=') + 1)..].Trim();
+            foreach (var entry in File.ReadAllLines(Path.Combine(folder, "Dialog", "English.txt")).Select(l => l.Split('=', 2)).Where(e => e.Length == 2)) {
+                Extensions.Dialog[entry[0].Trim()] = entry[1].Trim();
             }
             GFX.SpriteBank.Add(XDocument.Load(Path.Combine(folder, "Graphics", "Sprites.xml")));
             GFX.Game = new Atlas(Path.Combine(folder, "Graphics", "Atlases", "Gameplay"));

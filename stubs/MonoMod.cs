@@ -106,7 +106,7 @@ namespace MonoMod.Cil {
     /// </summary>
     internal class ILPatches(Type type, string name) {
         readonly List<ILContext.Manipulator> manipulators = new();
-        ILookup<string, Delegate> sites = Array.Empty<(string, Delegate)>().ToLookup(s => s.Item1, s => s.Item2);
+        ILookup<string, Delegate> sites;
 
         public void Add(ILContext.Manipulator manipulator) {
             manipulators.Add(manipulator);
@@ -133,7 +133,7 @@ namespace MonoMod.Cil {
         public string Pass(string value) => Pass(value, value);
 
         public T Pass<T>(string site, T value) {
-            foreach (Func<T, T> fn in sites[site]) {
+            foreach (Func<T, T> fn in sites?[site] ?? []) {
                 value = fn(value);
             }
             return value;
