@@ -100,13 +100,14 @@ namespace MonoMod.Cil {
     }
 
     /// <summary>
-    /// The IL hooks of one stand-in method. Adding or removing one runs all of them again on a fresh read of the
-    /// method's IL; the method then hands the value at each site (an ldstr by its string, a call by the called
-    /// method's name) through the delegates emitted there, in order.
+    /// The IL hooks of one stand-in method. Adding or removing one runs all of them again on the method's IL, read
+    /// once, as no cursor changes it; the method then hands the value at each site (an ldstr by its string, a call
+    /// by the called method's name) through the delegates emitted there, in order.
     /// </summary>
     internal class ILPatches(Type type, string name) {
         readonly List<ILContext.Manipulator> manipulators = new();
         ILookup<string, Delegate> sites;
+        MethodDefinition method;
 
         public void Add(ILContext.Manipulator manipulator) {
             manipulators.Add(manipulator);
@@ -122,8 +123,9 @@ namespace MonoMod.Cil {
         }
 
         void Apply() {
-            using var module = ModuleDefinition.ReadModule(type.Assembly.Location);
-            var il = new ILContext(module.GetType(type.FullName).Methods.First(m => m.Name == name));
+            method ??= ModuleDefinition.ReadModule(type.Assembly.Location, new ReaderParameters { InMemory = true })
+                .GetType(type.FullName).Methods.First(m => m.Name == name);
+            var il = new ILContext(method);
             foreach (var manipulator in manipulators) {
                 manipulator(il);
             }
