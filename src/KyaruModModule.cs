@@ -18,13 +18,13 @@ namespace Celeste.Mod.KyaruMod;
 /// </summary>
 public class KyaruModModule : EverestModule {
     /// <summary>
-    /// Handles for detours into JungleHelper; only the _x2 and _x3 fields are ever assigned and
-    /// disposed.
+    /// Handles for detours into JungleHelper; only Jungle_ChangePlayerSpriteMode and
+    /// Jungle_HasLantern are ever assigned and disposed.
     /// </summary>
     static private Hook
         WorldMap_KyaruMod_Update,
         //Jungle
-        Jungle_KyaruMod_Update, Jungle_KyaruMod_Update_x2, Jungle_KyaruMod_Update_x3;
+        Jungle_KyaruMod_Update, Jungle_ChangePlayerSpriteMode, Jungle_HasLantern;
     public KyaruModModule() {
         Instance = this;
     }
@@ -98,10 +98,10 @@ public class KyaruModModule : EverestModule {
         if (Everest.Loader.DependencyLoaded(new EverestModuleMetadata() { Name = "JungleHelper", Version = new Version(1, 0, 8) })) {
             // The same version check guards disposal; the null assignments let a later LoadHooks
             // create fresh hooks.
-            Jungle_KyaruMod_Update_x2?.Dispose();
-            Jungle_KyaruMod_Update_x2 = null;
-            Jungle_KyaruMod_Update_x3?.Dispose();
-            Jungle_KyaruMod_Update_x3 = null;
+            Jungle_ChangePlayerSpriteMode?.Dispose();
+            Jungle_ChangePlayerSpriteMode = null;
+            Jungle_HasLantern?.Dispose();
+            Jungle_HasLantern = null;
         }
     }
     /// <summary>
@@ -109,11 +109,11 @@ public class KyaruModModule : EverestModule {
     /// methods of the same signature, so its lantern controller selects the lantern skin modes.
     /// </summary>
     static private void JungleHelperInstalled_Hook() {
-        Jungle_KyaruMod_Update_x2 = new Hook(
+        Jungle_ChangePlayerSpriteMode = new Hook(
               typeof(Celeste.Mod.JungleHelper.JungleHelperModule).Assembly.GetType("Celeste.Mod.JungleHelper.Entities.EnforceSkinController").GetMethod("ChangePlayerSpriteMode", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static),
               typeof(KyaruModModule).GetMethod("ChangeKyaruSpriteMode", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
             );
-        Jungle_KyaruMod_Update_x3 = new Hook(
+        Jungle_HasLantern = new Hook(
               typeof(Celeste.Mod.JungleHelper.JungleHelperModule).Assembly.GetType("Celeste.Mod.JungleHelper.Entities.EnforceSkinController").GetMethod("HasLantern", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static),
               typeof(KyaruModModule).GetMethod("HasLantern", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
             );
