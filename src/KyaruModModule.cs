@@ -130,10 +130,10 @@ public class KyaruModModule : EverestModule {
     /// </summary>
     private Sprite SpriteBankCreateHook(On.Monocle.SpriteBank.orig_Create orig, SpriteBank self, string id) {
         if (Settings.Enabled) {
-            string backpackOn = (KyaruModModule.backpackOn) ? "" : "nobp_";
+            string nobp = backpackOn ? "" : "nobp_";
             // Play-as-Badeline always counts as the Kyaru skin, whatever the Sprite setting says.
             string kyaru_real = (Settings.Sprite == KyaruModSettings.SpriteMode.Kyaru || SaveData.Instance?.Assists.PlayAsBadeline == true) ? "kyaru_" : "real_kyaru_";
-            string sprite = $"KyaruMod_{kyaru_real}{backpackOn}{id}";
+            string sprite = $"KyaruMod_{kyaru_real}{nobp}{id}";
             if (self.SpriteData.ContainsKey(sprite)) {
                 return orig.Invoke(self, sprite);
             }
@@ -187,20 +187,14 @@ public class KyaruModModule : EverestModule {
     /// reaches Render when PlayerRenderIlHook_LoopReload runs again.
     /// </summary>
     private static void PlayerRenderIlHook(ILContext il) {
-        Level level = Engine.Scene as Level;
-        if (level == null) {
-            LevelLoader levelLoader = Engine.Scene as LevelLoader;
-            level = levelLoader?.Level;
-
-        }
-        string backpackOn = KyaruModModule.backpackOn ? "kyaru" : "kyaru_no_backpack";
+        string skinFolder = backpackOn ? "kyaru" : "kyaru_no_backpack";
         ILCursor cursor = new ILCursor(il);
         // Every load of the star-fly texture path is rewritten; it falls back to the vanilla path
         // when the skin folder has no frame "00".
         while (cursor.TryGotoNext(MoveType.After, instr => instr.MatchLdstr("characters/player/startStarFlyWhite"))) {
             Logger.Log("KyaruMod", $"Changing startStarFlyWhite path at {cursor.Index} in CIL code for {cursor.Method.FullName}");
             cursor.EmitDelegate<Func<string, string>>(orig => {
-                string flypath = $"characters/{backpackOn}/startStarFlyWhite";
+                string flypath = $"characters/{skinFolder}/startStarFlyWhite";
                 if (GFX.Game.Has(flypath + "00")) {
                     return flypath;
 
