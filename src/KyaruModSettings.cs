@@ -64,7 +64,7 @@ public class KyaruModSettings : EverestModuleSettings {
         var options = Enum.GetValues(typeof(BackpackMode));
         // The slider position is the enum value cast to int, so the sorted order must match the
         // numeric values, e.g. Default 0, Off 1, On 2.
-        Array.Sort((Array)options);
+        Array.Sort(options);
         TextMenu.Item BackpackButton = new TextMenu.Slider("KyaruMod_options_Backpack".DialogClean(), i => {
             var s = options.GetValue(i).ToString();
             // The label key is built from the enum name, e.g. KyaruMod_options_BackpackMode_Off;
@@ -77,7 +77,7 @@ public class KyaruModSettings : EverestModuleSettings {
     public void CreateSpriteEntry(TextMenu textMenu, bool inGame) {
         var options = Enum.GetValues(typeof(SpriteMode));
         // Same index mapping as the backpack slider: RealKyaru 0, Kyaru 1.
-        Array.Sort((Array)options);
+        Array.Sort(options);
         TextMenu.Item SpriteButton = new TextMenu.Slider("KyaruMod_options_Sprite".DialogClean(), i => {
             var s = options.GetValue(i).ToString();
             return ("KyaruMod_options_SpriteMode_" + s).DialogClean();

@@ -51,30 +51,29 @@ namespace Celeste.Mod.KyaruMod
         public const PlayerSpriteMode SpriteMode_KyaruPlayback_B_Ghost = (PlayerSpriteMode)(-2133393427);
 
         /// <summary>
-        /// Each test returns true only for exactly its own code; the lower-bound comparison is true
-        /// whenever the equality holds, so the result matches a plain equality test. Ghost and
-        /// normal codes never match each other.
+        /// Each test returns true only for exactly its own code, so ghost and normal codes never
+        /// match each other.
         /// </summary>
-        public static bool Is_SpriteMode_KyaruPlayback_A(PlayerSpriteMode mode) => (int)SpriteMode_KyaruPlayback_A <= (int)mode && mode == SpriteMode_KyaruPlayback_A;
-        public static bool Is_SpriteMode_KyaruPlayback_A_Ghost(PlayerSpriteMode mode) => (int)SpriteMode_KyaruPlayback_A_Ghost <= (int)mode && mode == SpriteMode_KyaruPlayback_A_Ghost;
-        public static bool Is_SpriteMode_KyaruPlayback_B(PlayerSpriteMode mode) => (int)SpriteMode_KyaruPlayback_B <= (int)mode && mode == SpriteMode_KyaruPlayback_B;
-        public static bool Is_SpriteMode_KyaruPlayback_B_Ghost(PlayerSpriteMode mode) => (int)SpriteMode_KyaruPlayback_B_Ghost <= (int)mode && mode == SpriteMode_KyaruPlayback_B_Ghost;
-        public static bool Is_SpriteMode_RealKyaru_A(PlayerSpriteMode mode) => (int)SpriteMode_RealKyaru_A <= (int)mode && mode == SpriteMode_RealKyaru_A;
-        public static bool Is_SpriteMode_RealKyaru_A_Ghost(PlayerSpriteMode mode) => (int)SpriteMode_RealKyaru_A_Ghost <= (int)mode && mode == SpriteMode_RealKyaru_A_Ghost;
-        public static bool Is_SpriteMode_RealKyaru_B(PlayerSpriteMode mode) => (int)SpriteMode_RealKyaru_B <= (int)mode && mode == SpriteMode_RealKyaru_B;
-        public static bool Is_SpriteMode_RealKyaru_B_Ghost(PlayerSpriteMode mode) => (int)SpriteMode_RealKyaru_B_Ghost <= (int)mode && mode == SpriteMode_RealKyaru_B_Ghost;
-        public static bool Is_SpriteMode_Kyaru_A(PlayerSpriteMode mode) => (int)SpriteMode_Kyaru_A <= (int)mode && mode == SpriteMode_Kyaru_A;
-        public static bool Is_SpriteMode_Kyaru_A_Ghost(PlayerSpriteMode mode) => (int)SpriteMode_Kyaru_A_Ghost <= (int)mode && mode == SpriteMode_Kyaru_A_Ghost;
-        public static bool Is_SpriteMode_Kyaru_B(PlayerSpriteMode mode) => (int)SpriteMode_Kyaru_B <= (int)mode && mode == SpriteMode_Kyaru_B;
-        public static bool Is_SpriteMode_Kyaru_B_Ghost(PlayerSpriteMode mode) => (int)SpriteMode_Kyaru_B_Ghost <= (int)mode && mode == SpriteMode_Kyaru_B_Ghost;
-        public static bool Is_SpriteMode_RealKyaru_C(PlayerSpriteMode mode) => (int)SpriteMode_RealKyaru_C <= (int)mode && mode == SpriteMode_RealKyaru_C;
-        public static bool Is_SpriteMode_RealKyaru_C_Ghost(PlayerSpriteMode mode) => (int)SpriteMode_RealKyaru_C_Ghost <= (int)mode && mode == SpriteMode_RealKyaru_C_Ghost;
-        public static bool Is_SpriteMode_RealKyaru_D(PlayerSpriteMode mode) => (int)SpriteMode_RealKyaru_D <= (int)mode && mode == SpriteMode_RealKyaru_D;
-        public static bool Is_SpriteMode_RealKyaru_D_Ghost(PlayerSpriteMode mode) => (int)SpriteMode_RealKyaru_D_Ghost <= (int)mode && mode == SpriteMode_RealKyaru_D_Ghost;
-        public static bool Is_SpriteMode_Kyaru_C(PlayerSpriteMode mode) => (int)SpriteMode_Kyaru_C <= (int)mode && mode == SpriteMode_Kyaru_C;
-        public static bool Is_SpriteMode_Kyaru_C_Ghost(PlayerSpriteMode mode) => (int)SpriteMode_Kyaru_C_Ghost <= (int)mode && mode == SpriteMode_Kyaru_C_Ghost;
-        public static bool Is_SpriteMode_Kyaru_D(PlayerSpriteMode mode) => (int)SpriteMode_Kyaru_D <= (int)mode && mode == SpriteMode_Kyaru_D;
-        public static bool Is_SpriteMode_Kyaru_D_Ghost(PlayerSpriteMode mode) => (int)SpriteMode_Kyaru_D_Ghost <= (int)mode && mode == SpriteMode_Kyaru_D_Ghost;
+        public static bool Is_SpriteMode_KyaruPlayback_A(PlayerSpriteMode mode) => mode == SpriteMode_KyaruPlayback_A;
+        public static bool Is_SpriteMode_KyaruPlayback_A_Ghost(PlayerSpriteMode mode) => mode == SpriteMode_KyaruPlayback_A_Ghost;
+        public static bool Is_SpriteMode_KyaruPlayback_B(PlayerSpriteMode mode) => mode == SpriteMode_KyaruPlayback_B;
+        public static bool Is_SpriteMode_KyaruPlayback_B_Ghost(PlayerSpriteMode mode) => mode == SpriteMode_KyaruPlayback_B_Ghost;
+        public static bool Is_SpriteMode_RealKyaru_A(PlayerSpriteMode mode) => mode == SpriteMode_RealKyaru_A;
+        public static bool Is_SpriteMode_RealKyaru_A_Ghost(PlayerSpriteMode mode) => mode == SpriteMode_RealKyaru_A_Ghost;
+        public static bool Is_SpriteMode_RealKyaru_B(PlayerSpriteMode mode) => mode == SpriteMode_RealKyaru_B;
+        public static bool Is_SpriteMode_RealKyaru_B_Ghost(PlayerSpriteMode mode) => mode == SpriteMode_RealKyaru_B_Ghost;
+        public static bool Is_SpriteMode_Kyaru_A(PlayerSpriteMode mode) => mode == SpriteMode_Kyaru_A;
+        public static bool Is_SpriteMode_Kyaru_A_Ghost(PlayerSpriteMode mode) => mode == SpriteMode_Kyaru_A_Ghost;
+        public static bool Is_SpriteMode_Kyaru_B(PlayerSpriteMode mode) => mode == SpriteMode_Kyaru_B;
+        public static bool Is_SpriteMode_Kyaru_B_Ghost(PlayerSpriteMode mode) => mode == SpriteMode_Kyaru_B_Ghost;
+        public static bool Is_SpriteMode_RealKyaru_C(PlayerSpriteMode mode) => mode == SpriteMode_RealKyaru_C;
+        public static bool Is_SpriteMode_RealKyaru_C_Ghost(PlayerSpriteMode mode) => mode == SpriteMode_RealKyaru_C_Ghost;
+        public static bool Is_SpriteMode_RealKyaru_D(PlayerSpriteMode mode) => mode == SpriteMode_RealKyaru_D;
+        public static bool Is_SpriteMode_RealKyaru_D_Ghost(PlayerSpriteMode mode) => mode == SpriteMode_RealKyaru_D_Ghost;
+        public static bool Is_SpriteMode_Kyaru_C(PlayerSpriteMode mode) => mode == SpriteMode_Kyaru_C;
+        public static bool Is_SpriteMode_Kyaru_C_Ghost(PlayerSpriteMode mode) => mode == SpriteMode_Kyaru_C_Ghost;
+        public static bool Is_SpriteMode_Kyaru_D(PlayerSpriteMode mode) => mode == SpriteMode_Kyaru_D;
+        public static bool Is_SpriteMode_Kyaru_D_Ghost(PlayerSpriteMode mode) => mode == SpriteMode_Kyaru_D_Ghost;
 
         /// <summary>
         /// Re-create the player sprite with the given mode, or the player's default mode when none is given.
@@ -96,7 +95,7 @@ namespace Celeste.Mod.KyaruMod
                     // An active player gets the new sprite on the next frame rather than
                     // immediately. An inactive one is rebuilt at once, so the change shows even
                     // though that player is not updating.
-                    if (player.Active == true)
+                    if (player.Active)
                     {
                         player.ResetSpriteNextFrame(mode.Value);
                     }
