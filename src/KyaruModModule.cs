@@ -18,13 +18,11 @@ namespace Celeste.Mod.KyaruMod;
 /// </summary>
 public class KyaruModModule : EverestModule {
     /// <summary>
-    /// Handles for detours into JungleHelper; only Jungle_ChangePlayerSpriteMode and
-    /// Jungle_HasLantern are ever assigned and disposed.
+    /// Handles for the detours into JungleHelper.
     /// </summary>
     static private Hook
-        WorldMap_KyaruMod_Update,
         //Jungle
-        Jungle_KyaruMod_Update, Jungle_ChangePlayerSpriteMode, Jungle_HasLantern;
+        Jungle_ChangePlayerSpriteMode, Jungle_HasLantern;
     public KyaruModModule() {
         Instance = this;
     }
