@@ -217,7 +217,7 @@ public class KyaruModModule : EverestModule {
     /// Reads ExtendedVariantMode's silhouette variant; only called once that mod is confirmed
     /// loaded.
     /// </summary>
-    private static bool ExtendedVariant_KyaruMod() {
+    private static bool IsMadelineSilhouette() {
         return (bool)LuaCutscenesUtils.GetCurrentVariantValue("MadelineIsSilhouette");
     }
 
@@ -240,7 +240,7 @@ public class KyaruModModule : EverestModule {
             backpackOn = Settings.Backpack == KyaruModSettings.BackpackMode.On || (Settings.Backpack == KyaruModSettings.BackpackMode.Default && level.Session.Inventory.Backpack);
             PlayerRenderIlHook_LoopReload();
             if (Everest.Loader.DependencyLoaded(new EverestModuleMetadata() { Name = "ExtendedVariantMode", Version = new Version(0, 26, 3) })) {
-                playback = ExtendedVariant_KyaruMod();
+                playback = IsMadelineSilhouette();
             }
         }
         // Vanilla playback sprites always get the playback skin while the mod is enabled.
