@@ -14,7 +14,7 @@ using static Celeste.Mod.KyaruMod.KyaruModStatic;
 namespace KyaruMod.Tests;
 
 /// <summary>
-/// One test for each job of the mod, then the rules that the jobs rest on. Each test starts from the default
+/// One test for each thing the mod does, then the rules that those rest on. Each test starts from the default
 /// settings, a fresh save and only the mod registered.
 /// </summary>
 [Collection("mod")]
